@@ -1,0 +1,59 @@
+using System.IO;
+using Integrate.SharedFunctions;
+
+namespace CallingServices.storage
+{
+    class LocalFileStorage
+    {
+        private readonly Log _runningLog;
+        private readonly CallGlobalSettings _globalSettings;
+
+        private readonly string _fileLocation;
+
+        private object _thisLock = new object();
+
+        public LocalFileStorage(Log log, CallGlobalSettings globalSettings)
+        {
+            _runningLog = log;
+            _globalSettings = globalSettings;
+
+            Directory.CreateDirectory("C:\\Mivabex\\Integrate\\");
+            _fileLocation = "C:\\Mivabex\\Integrate\\CallServicesStorage.json";
+        }
+
+        public LocalFileStorage(string filelo, Log log, CallGlobalSettings globalSettings)
+        {
+            _runningLog = log;
+            _globalSettings = globalSettings;
+
+            _fileLocation = filelo;
+        }
+
+        public bool CheckFile()
+        {
+            lock (_thisLock)
+            {
+                return File.Exists(_fileLocation);                
+            }
+          
+        }
+
+        public void WriteTo(object msg)
+        {
+            lock (_thisLock)
+            {
+                File.Delete(_fileLocation);
+
+                File.AppendAllText(_fileLocation, msg.ToString());                
+            }
+        }
+
+        public string Read()
+        {
+            lock (_thisLock)
+            {
+                return File.ReadAllText(_fileLocation);                
+            }
+        }
+    }
+}
