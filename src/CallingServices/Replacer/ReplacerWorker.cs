@@ -5,7 +5,7 @@
  * place and returns that same object.
  */
 using CallingServices.storage;
-using CallingServices.storage.StorageSchemas;
+using static CallingServices.storage.StorageSchemas;
 using Integrate.SharedFunctions;
 
 namespace CallingServices.Replacer

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Integrate.SharedFunctions;
-using StorageSchemas;
+using static CallingServices.storage.StorageSchemas;
 
 namespace CallingServices.storage
 {

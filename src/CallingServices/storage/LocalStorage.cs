@@ -1,6 +1,6 @@
 using Integrate.SharedFunctions;
 using Newtonsoft.Json;
-using StorageSchemas;
+using static CallingServices.storage.StorageSchemas;
 using System;
 using System.Collections.Generic;
 using System.Linq;

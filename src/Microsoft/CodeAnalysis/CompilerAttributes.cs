@@ -26,6 +26,8 @@ namespace System.Runtime.CompilerServices
     ]
     internal sealed partial class NullableAttribute : Attribute
     {
+        public readonly byte[] NullableFlags;
+
         public NullableAttribute(byte getFlag)
         {
             NullableFlags = new[] { getFlag };
@@ -47,6 +49,8 @@ namespace System.Runtime.CompilerServices
     ]
     internal sealed partial class NullableContextAttribute : Attribute
     {
+        public readonly byte Flag;
+
         public NullableContextAttribute(byte getFlag)
         {
             Flag = getFlag;
