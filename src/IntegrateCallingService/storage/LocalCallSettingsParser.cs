@@ -2,7 +2,7 @@
  * Loads the calling service's JSON settings into the shared CallGlobalSettings and LocalStorage
  * objects that the rest of the service reads. ParseAndSave treats a missing file, null content or
  * a port below 1 as fatal: it passes a default settings object to the base class's generator for
- * the fixed path and throws, so the caller decides whether to retry, and CallService.OnStart loops
+ * the path it was given and throws, so the caller decides whether to retry, and CallService.OnStart loops
  * on it until it succeeds. Problems inside a section are not fatal: each one adds a tag to a
  * message that is logged once at the end, and the valid parts are still applied. Start runs the
  * same check on a background task tied to the cancellation source and logs if that task faults.
@@ -25,14 +25,12 @@ namespace IntegrateCallingService.storage
     /// </summary>
     internal class LocalCallSettingsParser : SharedSettingsWorker
     {
-        /// <summary>
-        /// Fixed path that ParseAndSave checks, reads and, on any failure, hands to the
-        /// default-settings generator.
-        /// </summary>
-        private const string SettingsFile = "C:\\Mivabex\\Integrate\\Settings\\IntegrateCallingServiceSettings.json";
-
         private readonly CallGlobalSettings _globalSettings;
         private readonly LocalStorage _localStorage;
+        /// <summary>
+        /// Path that ParseAndSave checks, reads and, on any failure, hands to the
+        /// default-settings generator.
+        /// </summary>
         private readonly string _location;
         private readonly IFileManager _fileManager;
         private readonly CancellationTokenSource _cancellationTokenSource;
@@ -86,13 +84,13 @@ namespace IntegrateCallingService.storage
             var errorMsg = "";
             try
             {
-                var file = SettingsFile;
+                var file = _location;
 
                 // A missing file is handled like any other failure: the throw lands in the catch
                 // below, which writes the default template that this log message refers to.
                 if (!_fileManager.DoesFileExist(file))
                 {
-                    _log.LogError($"{nameof(LocalCallSettingsParser)} : {nameof(ParseAndSave)}", $"Settings file missing. A blank template has been created at {SettingsFile}");
+                    _log.LogError($"{nameof(LocalCallSettingsParser)} : {nameof(ParseAndSave)}", $"Settings file missing. A blank template has been created at {_location}");
                     throw new FileNotFoundException("Settings file missing");
                 }
 
@@ -101,7 +99,7 @@ namespace IntegrateCallingService.storage
                 // every section after this point is tolerant and only adds issue tags.
                 if (settings == null || settings.Port < 1)
                 {
-                    _log.LogError($"{nameof(LocalCallSettingsParser)} : {nameof(ParseAndSave)}", $"Settings file at {SettingsFile} is missing required settings please update");
+                    _log.LogError($"{nameof(LocalCallSettingsParser)} : {nameof(ParseAndSave)}", $"Settings file at {_location} is missing required settings please update");
                     throw new Exception("Settings file is missing required settings");
                 }
 
@@ -240,7 +238,7 @@ namespace IntegrateCallingService.storage
                 // defaults from SetDefaults are passed to the generator for the same path, and a
                 // new exception is thrown so the caller sees the load as failed.
                 _log.LogError($"{nameof(LocalCallSettingsParser)} : {nameof(ParseAndSave)}", $"CallDevices settings seem to have issues: {e}");
-                GenerateCallingServiceSettings(SettingsFile, SetDefaults());
+                GenerateCallingServiceSettings(_location, SetDefaults());
                 throw new Exception("Settings fail..");
             }
         }
