@@ -100,8 +100,8 @@ namespace CallingServices.storage
                 {
                     var hostnamer = new HostNames
                     {
-                        Id = Convert.ToInt32(hnn._id),
-                        HostName = hnn.hostName
+                        Id = Convert.ToInt32(hnn.Id),
+                        HostName = hnn.HostName
                     };
                     _hostNames.Add(hostnamer);
                 }
@@ -111,15 +111,15 @@ namespace CallingServices.storage
                 {
                     var hostnamer = new Alias
                     {
-                        Name = alias.name,
-                        LastHost = alias.last_host
+                        Name = alias.Name,
+                        LastHost = alias.LastHost
                     };
                     _aliases.Add(hostnamer);
                 }
 
                 //process number setting
-                _countingCount.ToNumber = Convert.ToInt32(staffResult.CountingCount.to_number);
-                _countingCount.LastNumber = Convert.ToInt32(staffResult.CountingCount.last_number);
+                _countingCount.ToNumber = Convert.ToInt32(staffResult.CountingCount.ToNumber);
+                _countingCount.LastNumber = Convert.ToInt32(staffResult.CountingCount.LastNumber);
 
                 
                 //process last log
@@ -127,8 +127,8 @@ namespace CallingServices.storage
                 {
                     var hostnamer = new CountingCountLog
                     {
-                        LastHost = cclh.last_host,
-                        Number = Convert.ToInt32(cclh.number)
+                        LastHost = cclh.LastHost,
+                        Number = Convert.ToInt32(cclh.Number)
                     };
                     _countingCountLogs.Add(hostnamer);
                 }
@@ -144,8 +144,8 @@ namespace CallingServices.storage
 
                     Screens hostnamer = new Screens
                     {
-                        Id = Convert.ToInt32(scr._id),
-                        Name = scr.name,
+                        Id = Convert.ToInt32(scr.Id),
+                        Name = scr.Name,
                         GroupId = groupId
                     };
 
@@ -160,8 +160,8 @@ namespace CallingServices.storage
                 {
                     var hostnamer = new ScreenGroups
                     {
-                        Id = Convert.ToInt32(scg._id),
-                        Name = scg.name
+                        Id = Convert.ToInt32(scg.Id),
+                        Name = scg.Name
                     };
                     _screenGroups.Add(hostnamer);
                 }
@@ -173,8 +173,8 @@ namespace CallingServices.storage
                 {
                     var hostnamer = new EMIShostnames
                     {
-                        ComputerName = eh.computerName,
-                        ServiceID = eh.serviceID
+                        ComputerName = eh.ComputerName,
+                        ServiceID = eh.ServiceID
                     };
 
                     _emisHostNames.Add(hostnamer);
@@ -185,30 +185,30 @@ namespace CallingServices.storage
                 {
                     var hostnamer = new EMISserviceSettings
                     {
-                        ServiceId = es.serviceID,
-                        LedBeep = es.ledBeep,
-                        Description = es.description,
-                        LedHangTime = es.ledHangTime,
-                        LedQueueDuration = es.ledQueueDuration
+                        ServiceId = es.ServiceId,
+                        LedBeep = es.LedBeep,
+                        Description = es.Description,
+                        LedHangTime = es.LedHangTime,
+                        LedQueueDuration = es.LedQueueDuration
                     };
 
                     _emisSettings.Add(hostnamer);
                 }
 
                 //process replacer setting
-                var rType = Convert.ToBoolean((string)staffResult.replacerType);
+                var rType = Convert.ToBoolean((string)staffResult.ReplacerType);
 
                 //process emis call group
 
                foreach (var es in staffResult.EmisCallGroups)
                {
                     List<EmisCallHost> emisCallHosts = new List<EmisCallHost>();
-                    foreach(var eh in es.hosts)
+                    foreach(var eh in es.Hosts)
                     {
                         EmisCallHost emisCallHost = new EmisCallHost()
                         {
-                            Alias = eh.alias,
-                            Hostname = eh.hostname
+                            Alias = eh.Alias,
+                            Hostname = eh.Hostname
                         };
 
                         emisCallHosts.Add(emisCallHost);
@@ -216,7 +216,7 @@ namespace CallingServices.storage
 
                    var hostnamer = new EmisCallGroup
                    {
-                       GroupName = es.groupName,
+                       GroupName = es.GroupName,
                        Hosts = emisCallHosts
                    };
 
