@@ -12,10 +12,10 @@ namespace CallingServices.Serial
 {
     class SerialReader
     {
-        public static SerialPort serialPort;
-        public static StringBuilder comPort = new StringBuilder();
+        public SerialPort serialPort;
+        public StringBuilder comPort = new StringBuilder();
         public static List<string> deviceIPs = new List<string>();
-        public static int baudRate;
+        public int baudRate;
         public static int numDevices;
         public bool portRun;
 
@@ -44,7 +44,14 @@ namespace CallingServices.Serial
                     if (!portRun)
                     {
                         Task.Run(StartRead);
-                        await Task.Delay(5000, _cancellationTokenSource.Token);
+                        try
+                        {
+                            await Task.Delay(5000, _cancellationTokenSource.Token);
+                        }
+                        catch (TaskCanceledException)
+                        {
+                            // cancelled while waiting: the loop's own check ends it
+                        }
                     }
                     else
                     {
