@@ -60,11 +60,17 @@ namespace CallingServices.Tests
                 using (var enlighten = new UdpListener(32145))
                 {
                     Thread.Sleep(300);
-                    UdpListener.Send(8089, EmisMessage(@"<LedScreenType ServiceIdentifier=""S1"" HangTime=""10"" Beep=""true"" QueueDuration=""5"" Description=""Reception"">
-                        <LedMessages Description=""m1"" LineOneMessage=""a"" LineTwoMessage=""b"" TwoLineMode=""true""/>
-                        <LedComputers ComputerName=""PC1"" Description=""desk one""/></LedScreenType>"));
-                    Thread.Sleep(300);
+                    foreach (var hangTime in new[] { "10", "20" })
+                    {
+                        UdpListener.Send(8089, EmisMessage($@"<LedScreenType ServiceIdentifier=""S1"" HangTime=""{hangTime}"" Beep=""true"" QueueDuration=""5"" Description=""Reception"">
+                            <LedMessages Description=""m1"" LineOneMessage=""{hangTime}"" LineTwoMessage=""b"" TwoLineMode=""true""/>
+                            <LedComputers ComputerName=""PC1"" Description=""desk one""/></LedScreenType>"));
+                        Thread.Sleep(300);
+                    }
                     Assert.True(_storage.ValidEmisHost("PC1", "S1"));
+                    var stored = JObject.Parse(System.IO.File.ReadAllText(StorageFile));
+                    Assert.Equal("20", (string)stored["EmisSettings"].Single()["LedHangTime"]);
+                    Assert.Equal("20", (string)stored["LedMessages"].Single()["LineOneMessage"]);
 
                     UdpListener.Send(8089, EmisCall("PC9", "Mr Jones", "Room 9"));
                     UdpListener.Send(8089, EmisCall("PC1", "Mr Smith", "Room 2"));
@@ -185,6 +191,7 @@ namespace CallingServices.Tests
             }
             await scheduler.Shutdown();
             Assert.All(_storage.GetAllAliases(), alias => Assert.Equal("", alias.LastHost));
+            Assert.All(new LocalStorage(Log, Settings).GetAllAliases(), alias => Assert.Equal("", alias.LastHost));
         }
     }
 }

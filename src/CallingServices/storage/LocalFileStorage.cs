@@ -48,6 +48,17 @@ namespace CallingServices.storage
             }
         }
 
+        /// <summary>
+        /// Keeps a copy of the file beside it, under its name with the suffix added
+        /// </summary>
+        public void KeepCopy(string suffix)
+        {
+            lock (_thisLock)
+            {
+                File.Copy(_fileLocation, _fileLocation + suffix, true);
+            }
+        }
+
         public string Read()
         {
             lock (_thisLock)

@@ -120,6 +120,8 @@ namespace CallingServices.storage
                 //process number setting
                 _countingCount.ToNumber = Convert.ToInt32(staffResult.CountingCount.ToNumber);
                 _countingCount.LastNumber = Convert.ToInt32(staffResult.CountingCount.LastNumber);
+                _countingCount.StartNumber = Convert.ToInt32(staffResult.CountingCount.StartNumber);
+                _countingCount.DateLastNumber = Convert.ToDateTime(staffResult.CountingCount.DateLastNumber);
 
                 
                 //process last log
@@ -195,6 +197,20 @@ namespace CallingServices.storage
                     _emisSettings.Add(hostnamer);
                 }
 
+                //process led messages
+                foreach (var lm in staffResult.LedMessages)
+                {
+                    var hostnamer = new LedMessage
+                    {
+                        Description = lm.Description,
+                        LineOneMessage = lm.LineOneMessage,
+                        LineTwoMessage = lm.LineTwoMessage,
+                        TwoLineMode = lm.TwoLineMode
+                    };
+
+                    _ledMessages.Add(hostnamer);
+                }
+
                 //process replacer setting
                 var rType = Convert.ToBoolean((string)staffResult.ReplacerType);
 
@@ -242,6 +258,7 @@ namespace CallingServices.storage
             catch (Exception e)
             {
                 _runningLog.LogError("LocalStorage", "Failed to read JSON.  Error: " + e);
+                _localFileStorageJson.KeepCopy(".bad");
                 _hostNames = new List<HostNames>();
                 _aliases = new List<Alias>();
                 _countingCount = new CountingCount { ToNumber = 999, LastNumber = 0 };
@@ -299,7 +316,7 @@ namespace CallingServices.storage
             {
                 var hostNames = new HostNames()
                 {
-                    Id = CountHostNames(),
+                    Id = _localStore.HostNames.Select(h => h.Id).DefaultIfEmpty(-1).Max() + 1,
                     HostName = hostName
                 };
                 _localStore.HostNames.Add(hostNames);
@@ -361,6 +378,7 @@ namespace CallingServices.storage
                 newAliases.Add(nali);
             }
             _localStore.Alias = newAliases;
+            TriggerSave();
         }
 
 
@@ -582,7 +600,7 @@ namespace CallingServices.storage
         {
             lock (_thisLock)
             {
-                if (_localStore.CountingCount.LastNumber < GetMaxNumber() || CheckDay())
+                if (CheckDay() && _localStore.CountingCount.LastNumber < GetMaxNumber())
                 {
                     _localStore.CountingCount.LastNumber = _localStore.CountingCount.LastNumber + 1;
                 }
@@ -593,8 +611,8 @@ namespace CallingServices.storage
                     _localStore.CountingCount.LastNumber = _localStore.CountingCount.LastNumber + 1;
 
                 }
+                return _localStore.CountingCount.LastNumber;
             }
-            return _localStore.CountingCount.LastNumber;
         }
 
         /// <summary>
@@ -604,7 +622,7 @@ namespace CallingServices.storage
         private bool CheckDay()
         {
             var rightNow = DateTime.Now;
-            if (rightNow.Day == _localStore.CountingCount.DateLastNumber.Day)
+            if (rightNow.Date == _localStore.CountingCount.DateLastNumber.Date)
             {
                 //no need to change
                 return true;
@@ -630,6 +648,7 @@ namespace CallingServices.storage
                 Number = number,
             };
             _localStore.CountingCountLog.Add(cCountLog);
+            TriggerSave();
         }
 
 
@@ -668,6 +687,7 @@ namespace CallingServices.storage
         {
             var newList = new List<CountingCountLog>();
             _localStore.CountingCountLog = newList;
+            TriggerSave();
         }
 
 
@@ -699,7 +719,7 @@ namespace CallingServices.storage
 
                 var newScreen = new Screens()
                 {
-                    Id = CountScreens(),
+                    Id = _localStore.Screens.Select(sc => sc.Id).DefaultIfEmpty(-1).Max() + 1,
                     Name = screenName,
                     GroupId = newArrayInt
                 };
@@ -784,7 +804,7 @@ namespace CallingServices.storage
             {
                 var cScreenGroups = new ScreenGroups
                 {
-                    Id = CountScreenGroups(),
+                    Id = _localStore.ScreenGroups.Select(g => g.Id).DefaultIfEmpty(-1).Max() + 1,
                     Name = name
                 };
 
@@ -958,7 +978,6 @@ namespace CallingServices.storage
             }
 
             //add
-            if (status)
             {
                 
                     var hostnamer = new EMISserviceSettings()
@@ -1002,7 +1021,6 @@ namespace CallingServices.storage
             }
 
             //add
-            if (status)
             {
 
                 var hostnamer = new LedMessage()
@@ -1034,6 +1052,7 @@ namespace CallingServices.storage
         public void RemoveAllGroups()
         {
             _localStore.EmisCallGroups = new List<EmisCallGroup>();
+            TriggerSave();
         }
 
 
@@ -1096,10 +1115,10 @@ namespace CallingServices.storage
                 gname.Hosts.Add(newHost);
                 _localStore.EmisCallGroups.Remove(gname);
                 _localStore.EmisCallGroups.Add(switchGroup);
-
+                TriggerSave();
             }
 
-            return false;
+            return !hostnameexists;
         }
 
         /// <summary>
