@@ -141,6 +141,9 @@ namespace CallingServices.Tests
         {
             Settings.SetDsCallServer(true);
             Settings.AddPlayer("hall", "127.0.0.1", "ConnectDisplay");
+            // A frame too short to decode is dropped and does not hold up the next one.
+            new D300Interpreter(" FF 1 FE 0 FF F4", Log, Settings, _storage);
+            Thread.Sleep(300);
             // "HI" on line one and "Ro" on line two, as SerialReader's DataReceivedHandler writes the bytes.
             const string call = " FF 1 FE 0 0 0 1F 0 0 41 48 42 52 41 49 42 6F FF F4";
 

@@ -38,9 +38,8 @@ namespace CallingServices
         {
             time = timeL;
             callMsg = callMsgL;
-            // Takes the first free slot; expired slots passed on the way are freed but not filled
-            // in this pass, and with all 50 slots live the call is not stored yet true is still
-            // returned.
+            // Takes the first free or expired slot; with all 50 slots live the call is not stored
+            // and false is returned.
             for (var i = 0; i < 50; i++)
             {
                 if (lastCalls[i, 0] == null)
@@ -53,13 +52,14 @@ namespace CallingServices
                 var oldTime = (DateTime)lastCalls[i, 1];
                 if (DateTime.Compare(DateTime.UtcNow, oldTime.AddSeconds(45)) > 0)
                 {
-                    //Dates over 45sec ago
-                    lastCalls[i, 0] = null;
-                    lastCalls[i, 1] = time;
+                    //Dates over 45sec ago - so fill
+                    lastCalls[i, 0] = callMsgL;
+                    lastCalls[i, 1] = timeL;
+                    return true;
                 }
 
             }
-            return true;
+            return false;
         }
 
         public string GetLastCall()

@@ -18,7 +18,7 @@ namespace CallingServices.Serial
                 
         public D300Interpreter(string rawData, Log log, CallGlobalSettings gSet, LocalStorage lStore)
         {
-            _allData.Append(rawData);
+            lock (_allData) _allData.Append(rawData);
             _runningLog = log;           
             _globalSettings = gSet;
             _localStorage = lStore;
@@ -35,7 +35,7 @@ namespace CallingServices.Serial
            string parseString = "";
             try
             {
-                parseString = msgToparse.ToString();
+                lock (msgToparse) parseString = msgToparse.ToString();
             }catch(ArgumentOutOfRangeException e)
             {
                 _runningLog.LogError("D300MessageParser", "string conversion error, in Thread ID:" + Thread.CurrentThread.ManagedThreadId.ToString() + "Error:" + e);
@@ -87,6 +87,7 @@ namespace CallingServices.Serial
         
         private void D300MessageInterpreter(object d300MSGlist)
         {
+            lock (_allData)
             if (_running)
             {
                 Thread.CurrentThread.Abort();//terminate this thread so that it does not keep queueing, D300 sometimes spams the one message.                 
@@ -97,7 +98,7 @@ namespace CallingServices.Serial
             {
                 _running = true;
             }
-           _allData.Clear();
+            lock (_allData) _allData.Clear();
             //two stage process
             List<string> tempD300Message = (List<string>)d300MSGlist;
             
@@ -106,7 +107,7 @@ namespace CallingServices.Serial
             bool beep=true;
             for(int i = 0; i < specialCases.GetLength(0); i++)
             {
-                if (specialCases[i, 0].Equals(tempD300Message[3]))
+                if (tempD300Message.Count > 3 && specialCases[i, 0].Equals(tempD300Message[3]))
                 {
                     //is special case, no beep
                     beep = false; 
@@ -115,7 +116,7 @@ namespace CallingServices.Serial
             
             //stage two remove all extraneous HEX and save
             List<D300Lines> lines = new List<D300Lines>();
-            if (tempD300Message[6].Equals("41")){
+            if (tempD300Message.Count > 6 && tempD300Message[6].Equals("41")){
                 List<string> finalD300list = new List<string>(tempD300Message);
                 //remove the first 6 hex chars               
                 finalD300list.RemoveRange(0, 6);

@@ -36,7 +36,7 @@ namespace CallingServices.Serial
 
         public void Start()
         {
-            var task = new Task(async () =>
+            var task = new Task<Task>(async () =>
             {
                 var run = true;
                 while (run && !_cancellationTokenSource.IsCancellationRequested)
@@ -63,7 +63,7 @@ namespace CallingServices.Serial
                     }
                 }
             }, _cancellationTokenSource.Token);
-            task.ContinueWith((t) =>
+            task.Unwrap().ContinueWith((t) =>
             {
                 if (!_cancellationTokenSource.IsCancellationRequested)
                 {
@@ -98,6 +98,12 @@ namespace CallingServices.Serial
             catch(IOException e)//cant find port
             {
                 serialPort.Close();
+                portRun = false;
+                _log.LogError("COM Read :: thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString(), e);
+            }
+            catch (Exception e)//bad port name or settings
+            {
+                serialPort?.Close();
                 portRun = false;
                 _log.LogError("COM Read :: thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString(), e);
             }
