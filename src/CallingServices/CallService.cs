@@ -54,6 +54,7 @@ namespace CallingServices
         private SocketServer _socketServer;
         private EmisLedUdpReceiver _emisUdpReceiver;
         private EnlightenUdpReceiver _enlightenUdpReceiver;
+        private IScheduler _scheduler;
 
         public static bool status = true;
 
@@ -182,7 +183,7 @@ namespace CallingServices
             var schedFact = new StdSchedulerFactory();
 
             // get a scheduler
-            var sched = await schedFact.GetScheduler();
+            var sched = _scheduler = await schedFact.GetScheduler();
             // Needed because ResetAliasJob has no parameterless constructor; the factory hands
             // each job the same LocalStorage the receivers use.
             sched.JobFactory = new ResetAliasJobFactory(localStorage, _log);
@@ -250,6 +251,7 @@ namespace CallingServices
             _socketServer?.Stop();
             _emisUdpReceiver?.Stop();
             _enlightenUdpReceiver?.Stop();
+            _scheduler?.Shutdown().Wait();
 
             StopProcessThread(ref _networkUdp, "NetworkUdp");
             StopProcessThread(ref _udpAnnouncerThread, "UdpAnnouncer");

@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Text;
 using System.Threading.Tasks;
 using Integrate.SharedFunctions;
 using CallingServices.storage;
@@ -45,12 +46,12 @@ namespace CallingServices.Network
         {
             using (var client = new HttpClient())
             {
-                var response = await client.PostAsJsonAsync(_globalUrl, _globalJson);
+                var response = await client.PostAsync(_globalUrl, new StringContent(_globalJson, Encoding.UTF8, "application/json"));
                 var responseContent = await response.Content.ReadAsStringAsync();
 
                 _runningLog.LogMessage("HTTP POST response from " + _globalUrl + " :: " + responseContent + "\n");
+                return response.IsSuccessStatusCode;
             }
-            return false;
         }
 
         //Method to check the Get connection
@@ -60,7 +61,7 @@ namespace CallingServices.Network
             {
                 await client.GetStringAsync(_globalUrl);          
             }
-            return false;
+            return true;
         }
 
         /* Method to Post call with proxy
@@ -89,12 +90,12 @@ namespace CallingServices.Network
             // Pass proxy to client
             using (var client = new HttpClient(httpClientHandlerProxy))
             {
-                var response = await client.PostAsJsonAsync(_globalUrl, _globalJson);
+                var response = await client.PostAsync(_globalUrl, new StringContent(_globalJson, Encoding.UTF8, "application/json"));
                 var responseContent = await response.Content.ReadAsStringAsync();
 
                 _runningLog.LogMessage("HTTP POST response from " + _globalUrl + " :: " + responseContent + "\n");
+                return response.IsSuccessStatusCode;
             }
-            return false;
         }
 
         /* Method to Get call with proxy
@@ -121,7 +122,7 @@ namespace CallingServices.Network
             {
                 await client.GetStringAsync(_globalUrl);
             }
-            return false;
+            return true;
         }
     }
 }

@@ -33,26 +33,26 @@ namespace CallingServices.dsCall
 
             var mDate = DateTime.UtcNow;
             string timeString = mDate.Year.ToString() +
-                                mDate.Month.ToString()+
-                                mDate.Day.ToString()+
-                                mDate.Hour.ToString()+
-                                mDate.Minute.ToString()+
-                                mDate.Second.ToString()+
-                                mDate.Millisecond.ToString()+
+                                mDate.Month.ToString("00")+
+                                mDate.Day.ToString("00")+
+                                mDate.Hour.ToString("00")+
+                                mDate.Minute.ToString("00")+
+                                mDate.Second.ToString("00")+
+                                mDate.Millisecond.ToString("000")+
                                  globalID;
             string mTime = mDate.Year.ToString() +
                              "-" +
-                             mDate.Month.ToString() +
+                             mDate.Month.ToString("00") +
                              "-" +
-                             mDate.Day.ToString() +
+                             mDate.Day.ToString("00") +
                              "T" +
-                             mDate.Hour.ToString() +
+                             mDate.Hour.ToString("00") +
                              ":" +
-                             mDate.Minute.ToString() +
+                             mDate.Minute.ToString("00") +
                              ":" +
-                             mDate.Second.ToString() +
+                             mDate.Second.ToString("00") +
                              "." +
-                             mDate.Millisecond.ToString() +
+                             mDate.Millisecond.ToString("000") +
                              "Z";
 
             Calldef jsonData = new Calldef();

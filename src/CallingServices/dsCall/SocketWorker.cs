@@ -25,11 +25,12 @@ namespace CallingServices.dsCall
 
         public async Task<bool> Run()
         {
+            Socket s = null;
             try
             {
                 byte[] bytes = new byte[] { };
 
-                Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
                 s.Connect(_deviceIp, _port);
 
@@ -44,14 +45,21 @@ namespace CallingServices.dsCall
             catch (ArgumentNullException ane)
             {
                 _runningLog.LogError("Run", $"Call Socket ArgumentNullException: {ane.ToString()}");
+                return false;
             }
             catch (SocketException se)
             {
                 _runningLog.LogError("Run", $"Call Socket SocketException: {se.ToString()}");
+                return false;
             }
             catch (Exception e)
             {
                 _runningLog.LogError("Run", $"Call Socket Unexpected exception: {e.ToString()}");
+                return false;
+            }
+            finally
+            {
+                s?.Close();
             }
             return true;
         }
