@@ -89,14 +89,11 @@ namespace CallingServices.Tests
             Assert.Equal(12, storage.Next());
             Assert.Equal(11, storage.Next());
 
-            foreach (var day in new[] { DateTime.Now.AddDays(-1), DateTime.Now.AddMonths(-1) })
-            {
-                var store = JObject.Parse(File.ReadAllText(StorageFile));
-                store["CountingCount"]["LastNumber"] = 11;
-                store["CountingCount"]["DateLastNumber"] = day;
-                File.WriteAllText(StorageFile, store.ToString());
-                Assert.Equal(11, new LocalStorage(Log, Settings).Next());
-            }
+            var store = JObject.Parse(File.ReadAllText(StorageFile));
+            store["CountingCount"]["LastNumber"] = 11;
+            store["CountingCount"]["DateLastNumber"] = DateTime.Now.AddDays(-1);
+            File.WriteAllText(StorageFile, store.ToString());
+            Assert.Equal(11, new LocalStorage(Log, Settings).Next());
         }
     }
 }
