@@ -35,7 +35,7 @@ namespace CallingServices.Serial
            string parseString = "";
             try
             {
-                lock (msgToparse) parseString = msgToparse.ToString();
+                lock (_allData) parseString = msgToparse.ToString();
             }catch(ArgumentOutOfRangeException e)
             {
                 _runningLog.LogError("D300MessageParser", "string conversion error, in Thread ID:" + Thread.CurrentThread.ManagedThreadId.ToString() + "Error:" + e);
