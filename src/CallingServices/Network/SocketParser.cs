@@ -134,7 +134,7 @@ namespace CallingServices.Network
                         data = _localStorage.GetAllGroups();
                         break;
                     case "getEmisGroup":
-                        data = _localStorage.GetgroupByEmisGroupName(Field(request, "groupName"));
+                        data = _localStorage.GetGroupByEmisGroupName(Field(request, "groupName"));
                         break;
                     case "isEmisGroup":
                         data = _localStorage.IsEmisGroup(Field(request, "groupName"));
@@ -143,7 +143,7 @@ namespace CallingServices.Network
                         data = _localStorage.AddEmisCallGroup(Field<StorageSchemas.EmisCallGroup>(request, "group"));
                         break;
                     case "updateEmisGroup":
-                        data = _localStorage.UpdateAemisGroup(Field<StorageSchemas.EmisCallGroup>(request, "group"));
+                        data = _localStorage.UpdateEmisGroup(Field<StorageSchemas.EmisCallGroup>(request, "group"));
                         break;
                     case "removeEmisGroup":
                         _localStorage.RemoveGroup(Field(request, "groupName"));

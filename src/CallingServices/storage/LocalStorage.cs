@@ -81,7 +81,7 @@ namespace CallingServices.storage
             {
                 // read json string
                 var resultRead = _localFileStorageJson.Read();
-                dynamic staffResult = JsonConvert.DeserializeObject(resultRead);
+                dynamic storedResult = JsonConvert.DeserializeObject(resultRead);
 
                 _hostNames = new List<HostNames>();
                 _aliases = new List<Alias>();
@@ -96,47 +96,47 @@ namespace CallingServices.storage
 
 
                 //process host names
-                foreach (var hnn in staffResult.HostNames)
+                foreach (var hnn in storedResult.HostNames)
                 {
-                    var hostnamer = new HostNames
+                    var hostName = new HostNames
                     {
                         Id = Convert.ToInt32(hnn.Id),
                         HostName = hnn.HostName
                     };
-                    _hostNames.Add(hostnamer);
+                    _hostNames.Add(hostName);
                 }
 
                 //process alias
-                foreach (var alias in staffResult.Alias)
+                foreach (var alias in storedResult.Alias)
                 {
-                    var hostnamer = new Alias
+                    var storedAlias = new Alias
                     {
                         Name = alias.Name,
                         LastHost = alias.LastHost
                     };
-                    _aliases.Add(hostnamer);
+                    _aliases.Add(storedAlias);
                 }
 
                 //process number setting
-                _countingCount.ToNumber = Convert.ToInt32(staffResult.CountingCount.ToNumber);
-                _countingCount.LastNumber = Convert.ToInt32(staffResult.CountingCount.LastNumber);
-                _countingCount.StartNumber = Convert.ToInt32(staffResult.CountingCount.StartNumber);
-                _countingCount.DateLastNumber = Convert.ToDateTime(staffResult.CountingCount.DateLastNumber);
+                _countingCount.ToNumber = Convert.ToInt32(storedResult.CountingCount.ToNumber);
+                _countingCount.LastNumber = Convert.ToInt32(storedResult.CountingCount.LastNumber);
+                _countingCount.StartNumber = Convert.ToInt32(storedResult.CountingCount.StartNumber);
+                _countingCount.DateLastNumber = Convert.ToDateTime(storedResult.CountingCount.DateLastNumber);
 
                 
                 //process last log
-                foreach (var cclh in staffResult.CountingCountLog)
+                foreach (var cclh in storedResult.CountingCountLog)
                 {
-                    var hostnamer = new CountingCountLog
+                    var countLog = new CountingCountLog
                     {
                         LastHost = cclh.LastHost,
                         Number = Convert.ToInt32(cclh.Number)
                     };
-                    _countingCountLogs.Add(hostnamer);
+                    _countingCountLogs.Add(countLog);
                 }
 
                 //process screens
-                foreach (var scr in staffResult.Screens)
+                foreach (var scr in storedResult.Screens)
                 {
                     var groupId = new List<int>();
                     foreach (var gid in scr.GroupId)
@@ -144,7 +144,7 @@ namespace CallingServices.storage
                         groupId.Add(Convert.ToInt32(gid));
                     }
 
-                    Screens hostnamer = new Screens
+                    var screen = new Screens
                     {
                         Id = Convert.ToInt32(scr.Id),
                         Name = scr.Name,
@@ -154,38 +154,38 @@ namespace CallingServices.storage
 
 
 
-                    _screens.Add(hostnamer);
+                    _screens.Add(screen);
                 }
 
                 //process screen groups
-                foreach (var scg in staffResult.ScreenGroups)
+                foreach (var scg in storedResult.ScreenGroups)
                 {
-                    var hostnamer = new ScreenGroups
+                    var screenGroup = new ScreenGroups
                     {
                         Id = Convert.ToInt32(scg.Id),
                         Name = scg.Name
                     };
-                    _screenGroups.Add(hostnamer);
+                    _screenGroups.Add(screenGroup);
                 }
 
 
 
                 //process emis host names
-                foreach (var eh in staffResult.EmisHosts)
+                foreach (var eh in storedResult.EmisHosts)
                 {
-                    var hostnamer = new EMIShostnames
+                    var emisHost = new EMIShostnames
                     {
                         ComputerName = eh.ComputerName,
                         ServiceID = eh.ServiceID
                     };
 
-                    _emisHostNames.Add(hostnamer);
+                    _emisHostNames.Add(emisHost);
                 }
 
                 //process emis settings
-                foreach (var es in staffResult.EmisSettings)
+                foreach (var es in storedResult.EmisSettings)
                 {
-                    var hostnamer = new EMISserviceSettings
+                    var emisSetting = new EMISserviceSettings
                     {
                         ServiceId = es.ServiceId,
                         LedBeep = es.LedBeep,
@@ -194,13 +194,13 @@ namespace CallingServices.storage
                         LedQueueDuration = es.LedQueueDuration
                     };
 
-                    _emisSettings.Add(hostnamer);
+                    _emisSettings.Add(emisSetting);
                 }
 
                 //process led messages
-                foreach (var lm in staffResult.LedMessages)
+                foreach (var lm in storedResult.LedMessages)
                 {
-                    var hostnamer = new LedMessage
+                    var ledMessage = new LedMessage
                     {
                         Description = lm.Description,
                         LineOneMessage = lm.LineOneMessage,
@@ -208,15 +208,15 @@ namespace CallingServices.storage
                         TwoLineMode = lm.TwoLineMode
                     };
 
-                    _ledMessages.Add(hostnamer);
+                    _ledMessages.Add(ledMessage);
                 }
 
                 //process replacer setting
-                var rType = Convert.ToBoolean((string)staffResult.ReplacerType);
+                var rType = Convert.ToBoolean((string)storedResult.ReplacerType);
 
                 //process emis call group
 
-               foreach (var es in staffResult.EmisCallGroups)
+               foreach (var es in storedResult.EmisCallGroups)
                {
                     List<EmisCallHost> emisCallHosts = new List<EmisCallHost>();
                     foreach(var eh in es.Hosts)
@@ -230,13 +230,13 @@ namespace CallingServices.storage
                         emisCallHosts.Add(emisCallHost);
                     }
 
-                   var hostnamer = new EmisCallGroup
+                   var callGroup = new EmisCallGroup
                    {
                        GroupName = es.GroupName,
                        Hosts = emisCallHosts
                    };
 
-                   _emisCallGroups.Add(hostnamer);
+                   _emisCallGroups.Add(callGroup);
                }
                 
 
@@ -372,10 +372,8 @@ namespace CallingServices.storage
             var newAliases = new List<Alias>();
             foreach (var al in _localStore.Alias)
             {
-                var nali = new Alias();
-                nali = al;
-                nali.LastHost = "";
-                newAliases.Add(nali);
+                al.LastHost = "";
+                newAliases.Add(al);
             }
             _localStore.Alias = newAliases;
             TriggerSave();
@@ -494,19 +492,11 @@ namespace CallingServices.storage
                     var newAlias = new List<Alias>();
                     foreach (var a in _localStore.Alias)
                     {
-                        
-                        var nali = new Alias();
                         if (a.LastHost.Equals(aliasLast))
                         {
-                            nali = a;
-                            nali.LastHost = "";
-                            
+                            a.LastHost = "";
                         }
-                        else
-                        {
-                            nali = a;
-                        }
-                        newAlias.Add(nali);
+                        newAlias.Add(a);
                     }
 
                     _localStore.Alias = newAlias;
@@ -592,7 +582,7 @@ namespace CallingServices.storage
         }
 
         /// <summary>
-        /// Iternates the last numbner
+        /// Iterates the last number
         /// also checks the last number when the day counter changes
         /// </summary>
         /// <returns></returns>
@@ -715,13 +705,11 @@ namespace CallingServices.storage
 
             if (add)
             {
-                var newArrayInt = new List<int>();
-
                 var newScreen = new Screens()
                 {
                     Id = _localStore.Screens.Select(sc => sc.Id).DefaultIfEmpty(-1).Max() + 1,
                     Name = screenName,
-                    GroupId = newArrayInt
+                    GroupId = new List<int>()
                 };
                 _localStore.Screens.Add(newScreen);
                 TriggerSave();
@@ -741,7 +729,7 @@ namespace CallingServices.storage
         }
 
         /// <summary>
-        /// Adds a screen to a screeen group
+        /// Adds a screen to a screen group
         /// </summary>
         /// <param name="name"></param>
         /// <param name="group"></param>
@@ -815,7 +803,6 @@ namespace CallingServices.storage
 
         public void RemoveScreenGroup(string name)
         {
-            var i = 0;
             foreach (var s in _localStore.ScreenGroups)
             {
                 if (s.Name.Equals(name))
@@ -823,7 +810,6 @@ namespace CallingServices.storage
                     _localStore.ScreenGroups.Remove(s);
                     break;
                 }
-                i++;
             }
 
             TriggerSave();
@@ -850,15 +836,15 @@ namespace CallingServices.storage
         /// <summary>
         /// Checks if the Host is valid or exists in the system
         /// </summary>
-        /// <param name="hosString"></param>
+        /// <param name="hostName"></param>
         /// <returns></returns>
-        public bool ValidEmisHost(string hosString)
+        public bool ValidEmisHost(string hostName)
         {
             var found = false;
-            var cBytes = ((IEnumerable<EMIShostnames>)_localStore.EmisHosts).ToList();
-            foreach (var bt in cBytes)
+            var emisHosts = _localStore.EmisHosts.ToList();
+            foreach (var host in emisHosts)
             {
-                if (bt.ComputerName.Equals(hosString, StringComparison.InvariantCultureIgnoreCase))
+                if (host.ComputerName.Equals(hostName, StringComparison.InvariantCultureIgnoreCase))
                 {
                     found = true;
                 }
@@ -870,16 +856,16 @@ namespace CallingServices.storage
         /// <summary>
         /// Checks if the exact Host is valid or exists in the system
         /// </summary>
-        /// <param name="hosString"></param>
+        /// <param name="hostName"></param>
         /// <param name="servId"></param>
         /// <returns></returns>
-        public bool ValidEmisHost(string hosString, string servId)
+        public bool ValidEmisHost(string hostName, string servId)
         {
             var found = false;
-            var cBytes = ((IEnumerable<EMIShostnames>)_localStore.EmisHosts).ToList();
-            foreach (var bt in cBytes)
+            var emisHosts = _localStore.EmisHosts.ToList();
+            foreach (var host in emisHosts)
             {
-                if (bt.ComputerName.Equals(hosString, StringComparison.InvariantCultureIgnoreCase) && bt.ServiceID.Equals(servId))
+                if (host.ComputerName.Equals(hostName, StringComparison.InvariantCultureIgnoreCase) && host.ServiceID.Equals(servId))
                 {
                     found = true;
                 }
@@ -891,16 +877,16 @@ namespace CallingServices.storage
         /// <summary>
         /// Adds a Hostname and serviceID to the storage
         /// </summary>
-        /// <param name="hosString"></param>
+        /// <param name="hostName"></param>
         /// <param name="servId"></param>
         /// <returns></returns>
-        public bool AddEmisHost(string hosString, string servId)
+        public bool AddEmisHost(string hostName, string servId)
         {
             var add = true;
-            var cBytes = ((IEnumerable<EMIShostnames>)_localStore.EmisHosts).ToList();
-            foreach (var bt in cBytes)
+            var emisHosts = _localStore.EmisHosts.ToList();
+            foreach (var host in emisHosts)
             {
-                if (bt.ComputerName.Equals(hosString, StringComparison.InvariantCultureIgnoreCase) && bt.ServiceID.Equals(servId))
+                if (host.ComputerName.Equals(hostName, StringComparison.InvariantCultureIgnoreCase) && host.ServiceID.Equals(servId))
                 {
                     add = false;
                 }
@@ -910,7 +896,7 @@ namespace CallingServices.storage
             {
                 var newHost = new EMIShostnames()
                 {
-                    ComputerName = hosString,
+                    ComputerName = hostName,
                     ServiceID = servId
                 };
                 _localStore.EmisHosts.Add(newHost);
@@ -923,16 +909,16 @@ namespace CallingServices.storage
         /// <summary>
         /// Removes a hostname
         /// </summary>
-        /// <param name="hosString"></param>
+        /// <param name="hostName"></param>
         /// <param name="servId"></param>
-        public void RemoveEmisHost(string hosString, string servId)
+        public void RemoveEmisHost(string hostName, string servId)
         {
-            var cBytes = ((IEnumerable<EMIShostnames>) _localStore.EmisHosts).ToList();
-            foreach (var bt in cBytes)
+            var emisHosts = _localStore.EmisHosts.ToList();
+            foreach (var host in emisHosts)
             {
-                if (bt.ComputerName.Equals(hosString, StringComparison.InvariantCultureIgnoreCase) && bt.ServiceID.Equals(servId))
+                if (host.ComputerName.Equals(hostName, StringComparison.InvariantCultureIgnoreCase) && host.ServiceID.Equals(servId))
                 {
-                    _localStore.EmisHosts.Remove(bt);
+                    _localStore.EmisHosts.Remove(host);
                 }
             }
             TriggerSave();
@@ -944,12 +930,12 @@ namespace CallingServices.storage
         /// <param name="servId"></param>
         public void RemoveEmisHostsByServiceId(string servId)
         {
-            var cBytes = ((IEnumerable<EMIShostnames>)_localStore.EmisHosts).ToList();
-            foreach (var bt in cBytes)
+            var emisHosts = _localStore.EmisHosts.ToList();
+            foreach (var host in emisHosts)
             {
-                if (bt.ServiceID.Equals(servId))
+                if (host.ServiceID.Equals(servId))
                 {
-                    _localStore.EmisHosts.Remove(bt);
+                    _localStore.EmisHosts.Remove(host);
                 }
             }
             TriggerSave();
@@ -961,35 +947,35 @@ namespace CallingServices.storage
         /// <param name="servId"></param>
         /// <param name="hangtime"></param>
         /// <param name="beep"></param>
-        /// <param name="queueduraction"></param>
+        /// <param name="queueDuration"></param>
         /// <param name="description"></param>
         /// <returns></returns>
-        public bool SaveServiceSettings(string servId, string hangtime, string beep, string queueduraction, string description)
+        public bool SaveServiceSettings(string servId, string hangtime, string beep, string queueDuration, string description)
         {
             bool status = true;
-            var cBytes = ((IEnumerable<EMISserviceSettings>)_localStore.EmisSettings).ToList();
-            foreach (var bt in cBytes)
+            var settings = _localStore.EmisSettings.ToList();
+            foreach (var setting in settings)
             {
-                if (bt.ServiceId.Equals(servId))
+                if (setting.ServiceId.Equals(servId))
                 {
                     status = false;
-                    _localStore.EmisSettings.Remove(bt);
+                    _localStore.EmisSettings.Remove(setting);
                 }
             }
 
             //add
             {
                 
-                    var hostnamer = new EMISserviceSettings()
+                    var emisSetting = new EMISserviceSettings()
                     {
                         ServiceId = servId,
                         Description = description,
                         LedBeep = Convert.ToBoolean(beep),
                         LedHangTime = hangtime,
-                        LedQueueDuration = queueduraction
+                        LedQueueDuration = queueDuration
                     };
 
-                    _localStore.EmisSettings.Add(hostnamer);
+                    _localStore.EmisSettings.Add(emisSetting);
                 
             }
             TriggerSave();
@@ -1010,20 +996,20 @@ namespace CallingServices.storage
         {
 
             bool status = true;
-            var cBytes = ((IEnumerable<LedMessage>)_localStore.LedMessages).ToList();
-            foreach (var bt in cBytes)
+            var messages = _localStore.LedMessages.ToList();
+            foreach (var message in messages)
             {
-                if (bt.Description.Equals(description))
+                if (message.Description.Equals(description))
                 {
                     status = false;
-                    _localStore.LedMessages.Remove(bt);
+                    _localStore.LedMessages.Remove(message);
                 }
             }
 
             //add
             {
 
-                var hostnamer = new LedMessage()
+                var ledMessage = new LedMessage()
                 {
                     Description = description,
                     LineOneMessage = LineOneMessage,
@@ -1031,7 +1017,7 @@ namespace CallingServices.storage
                     TwoLineMode = TwoLineMode
                 };
 
-                _localStore.LedMessages.Add(hostnamer);
+                _localStore.LedMessages.Add(ledMessage);
 
             }
             TriggerSave();
@@ -1092,10 +1078,10 @@ namespace CallingServices.storage
         public bool AddEmisHostToGroup(string groupname, string hname, string halias)
         {
             
-            var gname = GetgroupByEmisGroupName(groupname);
+            var group = GetGroupByEmisGroupName(groupname);
 
             var hostnameexists = false;
-            foreach (var hc in gname.Hosts)
+            foreach (var hc in group.Hosts)
             {
                 if (hc.Hostname.Equals(hname))
                 {
@@ -1105,16 +1091,15 @@ namespace CallingServices.storage
 
             if (hostnameexists == false)//if doesn't exists, adds new
             {
-                var switchGroup = gname;
                 var newHost = new EmisCallHost()
                 {
                     Hostname = hname,
                     Alias = halias
                 };
                 
-                gname.Hosts.Add(newHost);
-                _localStore.EmisCallGroups.Remove(gname);
-                _localStore.EmisCallGroups.Add(switchGroup);
+                group.Hosts.Add(newHost);
+                _localStore.EmisCallGroups.Remove(group);
+                _localStore.EmisCallGroups.Add(group);
                 TriggerSave();
             }
 
@@ -1133,25 +1118,25 @@ namespace CallingServices.storage
         /// <summary>
         /// Gets the emis call group by name.  returns an empty emis call hosts if none exists
         /// </summary>
-        /// <param name="hname"></param>
+        /// <param name="groupName"></param>
         /// <returns></returns>
-        public EmisCallGroup GetgroupByEmisGroupName(string hname)
+        public EmisCallGroup GetGroupByEmisGroupName(string groupName)
         {
-            var newHost = new EmisCallGroup();
+            var newGroup = new EmisCallGroup();
 
-            if (hname == null)
+            if (groupName == null)
             {
-                return newHost;
+                return newGroup;
             }
             foreach (var a in _localStore.EmisCallGroups)
             {
                 
-                if (a.GroupName.ToUpper().Equals(hname.ToUpper()))
+                if (a.GroupName.ToUpper().Equals(groupName.ToUpper()))
                 {
                     return a;
                 }
             }
-            return newHost;
+            return newGroup;
         }
 
 
@@ -1182,7 +1167,7 @@ namespace CallingServices.storage
         /// </summary>
         /// <param name="callgroup"></param>
         /// <returns></returns>
-        public bool UpdateAemisGroup(EmisCallGroup callgroup)
+        public bool UpdateEmisGroup(EmisCallGroup callgroup)
         {
             try
             {
@@ -1277,7 +1262,7 @@ namespace CallingServices.storage
 
 
         /// <summary>
-        /// Saves the local jsoa file
+        /// Saves the local json file
         /// </summary>
         public void TriggerSave()
         {
