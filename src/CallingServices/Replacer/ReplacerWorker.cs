@@ -35,23 +35,23 @@ namespace CallingServices.Replacer
             _localStorage = localStorage;
         }
 
-        public CallDetails DoIt(CallDetails messageList)
+        public CallDetails DoIt(CallDetails callDetails)
         {
-            var screen = _localStorage.GetAliasByHost(messageList.ComputerName);
+            var alias = _localStorage.GetAliasByHost(callDetails.ComputerName);
 
             // A lookup miss shows as a null Name, so GetAliasByHost must return an object even
             // when nothing is found; on a miss LineTwo is left unchanged and an error is logged.
-            if (screen.Name != null)
+            if (alias.Name != null)
             {
                 // Example: with LineTwo "Room 3" and alias "Desk A", a true flag gives "Desk A"
                 // and a false flag gives "Room 3 - Desk A".
                 if (_localStorage.GetReplacerType())
                 {
-                    messageList.LineTwo = screen.Name;
+                    callDetails.LineTwo = alias.Name;
                 }
                 else
                 {
-                    messageList.LineTwo = $"{messageList.LineTwo} - {screen.Name}";
+                    callDetails.LineTwo = $"{callDetails.LineTwo} - {alias.Name}";
                 }
             }
             else
@@ -59,7 +59,7 @@ namespace CallingServices.Replacer
                 _runningLog.LogError($"Call computer name was not found, so no alias was found.", $"ReplacerWorker - doIt");
             }
 
-            return messageList;
+            return callDetails;
         }
     }
 }

@@ -13,29 +13,28 @@ namespace CallingServices.callLogic
         private readonly Log _runningLog;
         private readonly CallGlobalSettings _globalSettings;
         private readonly LocalStorage _localStorage;
-        private StorageSchemas.CallDetails _callStringList;
+        private StorageSchemas.CallDetails _callDetails;
 
-        public CallLogic(StorageSchemas.CallDetails callStringList, Log log, CallGlobalSettings globalSettings, LocalStorage localStorage)
+        public CallLogic(StorageSchemas.CallDetails callDetails, Log log, CallGlobalSettings globalSettings, LocalStorage localStorage)
         {
             _runningLog = log;
             _globalSettings = globalSettings;
             _localStorage = localStorage;
-            _callStringList = callStringList;
+            _callDetails = callDetails;
         }
 
         public void Start()
         {
             if (_globalSettings.GetServiceStatus("replacer"))
             {
-                // ReplacerWorker is responsible for all the sermon connections
+                // ReplacerWorker adds the calling computer's alias to line two
                 var replacerWorker = new ReplacerWorker(_runningLog, _globalSettings, _localStorage);
-                _callStringList = replacerWorker.DoIt(_callStringList);
-                // It will return back the list with correct servName, pagerToCall and the time now as a string.
+                _callDetails = replacerWorker.DoIt(_callDetails);
             }
 
             if (_globalSettings.GetDsCallServer()) // condition to check the call server is DS or not
             {
-                var json = new JsonWorker(_globalSettings.GetInstanceID(), _globalSettings.GetPluginID().ToString(), true, _callStringList.LineOne, _callStringList.LineTwo)
+                var json = new JsonWorker(_globalSettings.GetInstanceID(), _globalSettings.GetPluginID().ToString(), true, _callDetails.LineOne, _callDetails.LineTwo)
                     .create();
 
                 _runningLog.LogMessage($@"{nameof(CallLogic)}", "Starting the TCP SOCKET for loop for multiple devices.");
@@ -59,8 +58,8 @@ namespace CallingServices.callLogic
                 _runningLog.DebugLogMessage($@"{nameof(CallLogic)}", $@"UDP devices list: {JsonConvert.SerializeObject(_globalSettings.GetEnlPlayers())}");
                 foreach (var udp in _globalSettings.GetEnlPlayers()) // this is where the cycling through the items within the list is the device list is carried out
                 {
-                    var xmlWorkerEnlightenEnlightenDirectedUdp = new EnlightenXmlGeany(_runningLog);
-                    var xmlResult = xmlWorkerEnlightenEnlightenDirectedUdp.Geany(udp.Ip, _callStringList.LineOne, _callStringList.LineTwo, "", xmlWorkerEnlightenEnlightenDirectedUdp.EnlightenCallPattern[2]); // data from xmlWorkerEnlightenEnlightenDirectedUdp, from the 2 | Add Message
+                    var xmlWorkerEnlightenDirectedUdp = new EnlightenXmlGeany(_runningLog);
+                    var xmlResult = xmlWorkerEnlightenDirectedUdp.Geany(udp.Ip, _callDetails.LineOne, _callDetails.LineTwo, "", xmlWorkerEnlightenDirectedUdp.EnlightenCallPattern[2]); // data from xmlWorkerEnlightenDirectedUdp, from the 2 | Add Message
 
                     var udpSendThread = new Thread(new EnlightenDirectedUdpWorker(udp.Ip, xmlResult, _runningLog).Start); // each one is send to there own thread
                     udpSendThread.Start();
@@ -72,10 +71,10 @@ namespace CallingServices.callLogic
                 _runningLog.LogMessage($@"{nameof(CallLogic)}", "Starting the UDP worker for loop for multiple devices.");
                 _runningLog.DebugLogMessage($@"{nameof(CallLogic)}", $@"UDP devices list: {JsonConvert.SerializeObject(_globalSettings.GetEnlPlayers())}");
                 var xmlWorkerEnlightenMulticastUdp = new EnlightenXmlGeany(_runningLog);
-                var xmlResult = xmlWorkerEnlightenMulticastUdp.Geany("255.255.255.255", _callStringList.LineOne, _callStringList.LineTwo, "", xmlWorkerEnlightenMulticastUdp.EnlightenCallPattern[2]); // data from xmlWorkerEnlightenEnlightenDirectedUdp, from the 2 | Add Message
+                var xmlResult = xmlWorkerEnlightenMulticastUdp.Geany("255.255.255.255", _callDetails.LineOne, _callDetails.LineTwo, "", xmlWorkerEnlightenMulticastUdp.EnlightenCallPattern[2]); // data from xmlWorkerEnlightenMulticastUdp, from the 2 | Add Message
 
-                var broadcastTask = new Thread(new EnlightenMulticastUdpWorker(xmlResult, _runningLog).Start);
-                broadcastTask.Start();
+                var broadcastThread = new Thread(new EnlightenMulticastUdpWorker(xmlResult, _runningLog).Start);
+                broadcastThread.Start();
             }
         }
     }
