@@ -51,15 +51,13 @@ namespace CallingServices.Serial
                         if (stringByte[i].Equals("FF") && i + 2 <= stringByte.Count && stringByte[i + 1].Equals("1") && stringByte[i + 2].Equals("FE"))
                         {
                             int counter = i + 3;
-                            List<string> x = new List<string>();
-                            int cnt2 = 0;
+                            List<string> frame = new List<string>();
                             for (int j = counter; j < stringByte.Count; j++)
                             {
-                                x.Add(stringByte[j]);
-                                cnt2++;
+                                frame.Add(stringByte[j]);
                                 if (stringByte[j].Equals("F4"))
                                 {
-                                    D300MessageList = x;
+                                    D300MessageList = frame;
                                     Thread mThread = new Thread(D300MessageInterpreter)
                                     {
                                         IsBackground = true
@@ -137,16 +135,14 @@ namespace CallingServices.Serial
 
             for (int i = 0; i < lines.Count; i++)
             {
-                line1.Append(Convert.ToString(Convert.ToChar(int.Parse(lines[i].Line1, System.Globalization.NumberStyles.HexNumber))));
+                line1.Append(Convert.ToString(Convert.ToChar(int.Parse(lines[i].Line1, NumberStyles.HexNumber))));
             }
             for (int i = 0; i < lines.Count; i++)
             {
-                line2.Append(Convert.ToString(Convert.ToChar(int.Parse(lines[i].Line2, System.Globalization.NumberStyles.HexNumber))));
+                line2.Append(Convert.ToString(Convert.ToChar(int.Parse(lines[i].Line2, NumberStyles.HexNumber))));
             }
             _runningLog.LogMessage("Full message has been retrieved. \n Line1 :: " + line1.ToString() + "\n Line2 :: " + line2.ToString() +"\n Beep enabled? :: "+ beep.ToString() + "\n");           
 
-            List<D300Message> d300Message = new List<D300Message>();
-            d300Message.Add(new D300Message { Beep = beep , Line1 = line1.ToString(),Line2=line2.ToString() });
            
 
            _running = false;

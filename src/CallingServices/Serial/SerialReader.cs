@@ -24,10 +24,10 @@ namespace CallingServices.Serial
         private readonly LocalStorage _localStorage;
         private readonly CancellationTokenSource _cancellationTokenSource;
 
-        public SerialReader(object inPort, object inRate, Log log, CallGlobalSettings gSet, LocalStorage lStore, CancellationTokenSource cancellationTokenSource)
+        public SerialReader(string inPort, int inRate, Log log, CallGlobalSettings gSet, LocalStorage lStore, CancellationTokenSource cancellationTokenSource)
         {
-            baudRate = (int)inRate;
-            comPort.Append((string)inPort);
+            baudRate = inRate;
+            comPort.Append(inPort);
             _log = log;
             _globalSettings = gSet;
             _localStorage = lStore;
