@@ -71,12 +71,12 @@ namespace CallingServices.Network
         {
             // Set Info for Proxy
             var proxyInfo = string.Format("{0}:{1}", _globalProxyUrl, _globalProxyPort);
-            var credntials = new NetworkCredential(_globalProxyUserName, _globalProxyPassword);
+            var credentials = new NetworkCredential(_globalProxyUserName, _globalProxyPassword);
 
             var httpClientProxy = new WebProxy(proxyInfo, false)
             {
                 UseDefaultCredentials = false,
-                Credentials = credntials,
+                Credentials = credentials,
 
             };
 
@@ -103,12 +103,12 @@ namespace CallingServices.Network
         public async Task<bool> GetwithProxy()
         {
             var proxyInfo = string.Format("{0}:{1}", _globalProxyUrl, _globalProxyPort);
-            var credntials = new NetworkCredential(_globalProxyUserName, _globalProxyPassword);
+            var credentials = new NetworkCredential(_globalProxyUserName, _globalProxyPassword);
 
             var httpClientProxy = new WebProxy(proxyInfo, false)
             {
                 UseDefaultCredentials = false,
-                Credentials = credntials,
+                Credentials = credentials,
             };
 
             var handler = new HttpClientHandler

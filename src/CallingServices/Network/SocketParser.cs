@@ -16,14 +16,14 @@ namespace CallingServices.Network
 {
     internal partial class SocketParser
     {
-        private readonly global::Integrate.SharedFunctions.Log _runningLog;
+        private readonly Log _runningLog;
         private readonly CallGlobalSettings _globalSettings;
         private readonly LocalStorage _localStorage;
         private readonly Socket _conSocket;
         private readonly string _receivedJson;
         private readonly CancellationTokenSource _cancellationTokenSource;
 
-        public SocketParser(string outJson, Socket lHand, global::Integrate.SharedFunctions.Log log, CallGlobalSettings gSet, LocalStorage lStore, CancellationTokenSource cancellationTokenSource)
+        public SocketParser(string outJson, Socket lHand, Log log, CallGlobalSettings gSet, LocalStorage lStore, CancellationTokenSource cancellationTokenSource)
         {
             _runningLog = log;
             _globalSettings = gSet;

@@ -55,12 +55,6 @@ namespace CallingServices.dsCall
                              mDate.Millisecond.ToString("000") +
                              "Z";
 
-            Calldef jsonData = new Calldef();
-            jsonData.CallID = new List<string> { timeString };
-            jsonData.PluginID = new List<string> { pluginID };
-            jsonData.CallBeep = new List<string> { mBeep };
-            jsonData.CallLines= new D300Message { Line1 = line1G, Line2 = line2G };
-            jsonData.CallTime = new List<string> { mTime };            
             CallJSON oJsonObject = new CallJSON{ 
                 CallID = timeString, 
                 PluginID = pluginID, 

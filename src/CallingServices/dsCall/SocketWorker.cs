@@ -28,8 +28,6 @@ namespace CallingServices.dsCall
             Socket s = null;
             try
             {
-                byte[] bytes = new byte[] { };
-
                 s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
                 s.Connect(_deviceIp, _port);

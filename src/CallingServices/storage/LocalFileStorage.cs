@@ -21,12 +21,12 @@ namespace CallingServices.storage
             _fileLocation = "C:\\Mivabex\\Integrate\\CallServicesStorage.json";
         }
 
-        public LocalFileStorage(string filelo, Log log, CallGlobalSettings globalSettings)
+        public LocalFileStorage(string fileLocation, Log log, CallGlobalSettings globalSettings)
         {
             _runningLog = log;
             _globalSettings = globalSettings;
 
-            _fileLocation = filelo;
+            _fileLocation = fileLocation;
         }
 
         public bool CheckFile()
