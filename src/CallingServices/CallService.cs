@@ -160,7 +160,7 @@ namespace CallingServices
             {
                 // Scheduler setup runs on its own task so OnStart does not wait for Quartz to
                 // start.
-                await SetKronTimers(localStorage);
+                await SetCronTimers(localStorage);
             }, _globalCancellationTokenSource.Token).Start();
         }
 
@@ -177,7 +177,7 @@ namespace CallingServices
             Terminate();
         }
 
-        private async Task SetKronTimers(LocalStorage localStorage)
+        private async Task SetCronTimers(LocalStorage localStorage)
         {
             // construct a scheduler factory
             var schedFact = new StdSchedulerFactory();

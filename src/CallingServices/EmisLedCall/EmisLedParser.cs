@@ -18,12 +18,12 @@ namespace CallingServices.EmisLedCall
             _localStorage = lStore;
         }
 
-        public void Parse(string msg, out StorageSchemas.CallDetails dataString, out bool call)
+        public void Parse(string msg, out StorageSchemas.CallDetails callDetails, out bool call)
         {
             _runningLog.LogMessage($@"{nameof(EmisLedParser)} : {nameof(Parse)}", "Starting parse!");
             _runningLog.DebugLogMessage($@"{nameof(EmisLedParser)} : {nameof(Parse)}", $@"Parsing message: {msg}");
 
-            dataString = new StorageSchemas.CallDetails();
+            callDetails = new StorageSchemas.CallDetails();
             call = false;
 
             try
@@ -48,16 +48,16 @@ namespace CallingServices.EmisLedCall
                 xmlSource.LoadXml(ledText);
 
                 //either LedNotifyMessage or LedScreenType
-                var redMess = xmlSource.GetElementsByTagName("LedNotifyMessage");
+                var ledNotifyMessages = xmlSource.GetElementsByTagName("LedNotifyMessage");
                 var screenSettings = xmlSource.GetElementsByTagName("LedScreenType");
 
-                if (redMess.Count > 0)
+                if (ledNotifyMessages.Count > 0)
                 {
                     string emisHost = "";
                     string lineOne = "";
                     string lineTwo = "";
 
-                    foreach (XmlNode childrenNode in redMess)
+                    foreach (XmlNode childrenNode in ledNotifyMessages)
                     {
                         //settings the var of the computer name so it can be added to the table
                         emisHost = childrenNode.Attributes["SentFromComputerName"].Value;
@@ -75,11 +75,11 @@ namespace CallingServices.EmisLedCall
                     }
 
                     _runningLog.LogMessage($@"{nameof(EmisLedParser)} : {nameof(Parse)}", "Call Received from: " + emisHost + " - MSG-- L1: " + lineOne + " -- L2: " + lineTwo);
-                    dataString.ComputerName = emisHost;
-                    dataString.LineOne = lineOne;
-                    dataString.LineTwo = lineTwo;
+                    callDetails.ComputerName = emisHost;
+                    callDetails.LineOne = lineOne;
+                    callDetails.LineTwo = lineTwo;
 
-                    if (_globalSettings.EmisServiceId())
+                    if (_globalSettings.HasEmisServiceId())
                     {
                         if (_localStorage.ValidEmisHost(emisHost, _globalSettings.GetEmisServiceId()))
                         {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Integrate.SharedFunctions;
+using Integrate.SharedSchemas.ServiceManagement;
 using static CallingServices.storage.StorageSchemas;
 
 namespace CallingServices.storage
@@ -62,7 +63,7 @@ namespace CallingServices.storage
                 Services = _services,
                 InstanceSettings = _instanceSettings,
 
-                TcpPort = 7460,
+                TcpPort = MivabexServiceTcpPorts.Calling,
                 UdpPort = 31330,
 
                 CallTypeServers = _callTypeServers,
@@ -351,7 +352,7 @@ namespace CallingServices.storage
             _globalVars.EmisServIden = eServIden;
         }
 
-        public bool EmisServiceId()
+        public bool HasEmisServiceId()
         {
             return !_globalVars.EmisServIden.Equals("");
         }
